@@ -343,7 +343,7 @@ namespace SetServiceSecurity
                 //parse rights
                 ServiceRights? sr = null;
                 // Empty pieces are dropped, so "Start;;Stop;" gives two rights; input with no
-                // rights at all leaves sr null and sr.Value below throws.
+                // rights at all is refused below.
                 List<string> rights = new List<string>(serviceRights.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
 
                 foreach (string right in rights)
@@ -367,6 +367,12 @@ namespace SetServiceSecurity
                         return;
                     }
                 }                
+
+                if (!sr.HasValue)
+                {
+                    Console.Write("Not adding access rules for service: {0} Identity: {1} Due to no ServiceRight specified: {2}", serviceShortName, ntAccount.Value, serviceRights);
+                    return;
+                }
 
                 AccessControlType accessControlType = AccessControlType.Allow;
                 ServiceAccessRule accessRule = new ServiceAccessRule(securityIdentifier, sr.Value, accessControlType);
@@ -415,10 +421,11 @@ namespace SetServiceSecurity
                 return false;
             }
 
-            // Unlike add and delete, "localhost" and "." are not rewritten here, so they are
-            // passed to the lookup unchanged.
             string machineOrDomain = securityPrincipalName.Substring(0, securityPrincipalName.IndexOf("\\"));
             string securityPrincipal = securityPrincipalName.Substring(securityPrincipalName.IndexOf("\\") + 1);
+
+            if (string.Compare(machineOrDomain, "localhost", true) == 0 || machineOrDomain == ".")
+                machineOrDomain = Environment.MachineName;
 
             NTAccount ntAccount = null;
             SecurityIdentifier securityIdentifier = null;
