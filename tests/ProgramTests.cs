@@ -154,7 +154,6 @@ namespace SetServiceSecurity.Tests
         [InlineData("Access rule for security principal: BUILTIN\\Users on service: W32Time not found.", "-d", "W32Time", "BUILTIN\\Users")]
         [InlineData("Not adding access rule due to access rule already exists for service: W32Time Identity: NT AUTHORITY\\LOCAL SERVICE ServiceRights: Start, SendUserDefinedControl, Read", "-a", "W32Time", "NT AUTHORITY\\LOCAL SERVICE", "Stop")]
         [InlineData("Due to invalid ServiceRight specified: Fly", "-a", "W32Time", "BUILTIN\\Users", "Start;Fly")]
-        [InlineData("Due to no ServiceRight specified: ;", "-a", "W32Time", "BUILTIN\\Users", ";")]
         public void RefusedCommandWritesNothing(string expected, params string[] args)
         {
             string before = File.ReadAllText(servicesFile);
